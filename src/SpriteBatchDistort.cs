@@ -152,9 +152,7 @@ namespace DorteRio {
         /// set 3D view camera
         public void Use3DCamera() {
             view = Matrix.CreateLookAt(default_cam, new Vector3(default_cam.X, default_cam.Y, 0), Vector3.Down);
-            // This uses a far plane of 500, not the 2000 used in the constructor, so geometry
-            // farther from the camera than that is clipped.
-            proj = Matrix.CreatePerspectiveFieldOfView(0.7853982f, device.Viewport.AspectRatio, 0.1f, 500f);
+            proj = Matrix.CreatePerspectiveFieldOfView(0.7853982f, device.Viewport.AspectRatio, 0.1f, 2000f);
 
             ViewProj = view * proj;
             // End and EndVerts overwrite WorldViewProj with wrld * ViewProj before drawing, so the
@@ -542,7 +540,6 @@ namespace DorteRio {
 
             vertexBuffer.SetData(vertices, 0, vertex_count);
             device.SetVertexBuffer(vertexBuffer);
-            device.Textures[0] = tex;
 
             WorldViewProj = wrld * ViewProj;
 
@@ -553,6 +550,7 @@ namespace DorteRio {
             /// draw the effect
             if(fx != null) fx.CurrentTechnique.Passes[0].Apply();
 
+            device.Textures[0] = tex;
             /// And we did it. One draw call
             device.DrawUserIndexedPrimitives<VertexPositionColorTexture>(PrimitiveType.TriangleList, vertices, 0, vertex_count, indices, 0, prims);
         }
