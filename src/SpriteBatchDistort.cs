@@ -31,7 +31,7 @@ namespace DorteRio {
         private float y3;
         private float x4;
         private float y4;
-        private float z;
+        private float z = default_depth;
 
         /// default texture coordinates
         private float u1;

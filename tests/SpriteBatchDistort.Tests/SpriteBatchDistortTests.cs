@@ -85,7 +85,7 @@ public class SpriteBatchDistortTests {
     public void Create3DCameraAndSwitchCameras() {
         using var scene = new Scene();
         var batch = scene.Batch(false);
-        // 300 units wide at z = 0, 720 from the camera: about a quarter of the 64 pixels each side
+        // 300 units wide at z = 1, 721 from the camera: about a quarter of the 64 pixels each side
         // of the centre in 3D, the whole target in 2D.
         Func<int, int, Color> Draw() {
             scene.Clear();
