@@ -115,7 +115,7 @@ namespace DorteRio {
             view = Matrix.CreateLookAt(new Vector3(default_cam.X, default_cam.Y, default_cam.Z), new Vector3(default_cam.X, default_cam.Y, 0), Vector3.Down);
             // The camera looks along +Z with Down as the up vector, so screen Y grows downward as
             // it does in 2D. The z = 0 plane is centred on the viewport at the camera's X and Y.
-            proj = Matrix.CreatePerspectiveFieldOfView(0.7853982f, graphics.Viewport.AspectRatio, 0.1f, 2000f);
+            proj = Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4, graphics.Viewport.AspectRatio, 0.1f, 2000f);
 
             /// other matrices
             wrld = Matrix.Identity;
@@ -152,7 +152,7 @@ namespace DorteRio {
         /// set 3D view camera
         public void Use3DCamera() {
             view = Matrix.CreateLookAt(default_cam, new Vector3(default_cam.X, default_cam.Y, 0), Vector3.Down);
-            proj = Matrix.CreatePerspectiveFieldOfView(0.7853982f, device.Viewport.AspectRatio, 0.1f, 2000f);
+            proj = Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4, device.Viewport.AspectRatio, 0.1f, 2000f);
 
             ViewProj = view * proj;
             // End and EndVerts overwrite WorldViewProj with wrld * ViewProj before drawing, so the
