@@ -112,7 +112,7 @@ namespace DorteRio {
             indexBuffer.SetData(indices);
 
             /// create 3d projection
-            view = Matrix.CreateLookAt(new Vector3(default_cam.X, default_cam.Y, default_cam.Z), new Vector3(default_cam.X, default_cam.Y, 0), Vector3.Down);
+            view = Matrix.CreateLookAt(default_cam, new Vector3(default_cam.X, default_cam.Y, 0), Vector3.Down);
             // The camera looks along +Z with Down as the up vector, so screen Y grows downward as
             // it does in 2D. The z = 0 plane is centred on the viewport at the camera's X and Y.
             proj = Matrix.CreatePerspectiveFieldOfView(MathHelper.PiOver4, graphics.Viewport.AspectRatio, 0.1f, 2000f);
