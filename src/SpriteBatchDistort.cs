@@ -291,29 +291,29 @@ namespace DorteRio {
                 //Get pivot location for rotation
                 float pivot_X = pos.X + tmp_origin_x;
                 float pivot_Y = pos.Y + tmp_origin_y;
-                float _xor = (float) Math.Cos(rot);
-                float _yor = (float) Math.Sin(rot);
+                float _cos = (float) Math.Cos(rot);
+                float _sin = (float) Math.Sin(rot);
 
                 //calculate new rotations
                 float _dist_x1 = x1 - pivot_X;
                 float _dist_y1 = y1 - pivot_Y;
-                x1 = pivot_X + (_dist_x1 * _xor) - (_dist_y1 * _yor);
-                y1 = pivot_Y + (_dist_x1 * _yor) + (_dist_y1 * _xor);
+                x1 = pivot_X + (_dist_x1 * _cos) - (_dist_y1 * _sin);
+                y1 = pivot_Y + (_dist_x1 * _sin) + (_dist_y1 * _cos);
 
                 float _dist_x2 = x2 - pivot_X;
                 float _dist_y2 = y2 - pivot_Y;
-                x2 = pivot_X + (_dist_x2 * _xor) - (_dist_y2 * _yor);
-                y2 = pivot_Y + (_dist_x2 * _yor) + (_dist_y2 * _xor);
+                x2 = pivot_X + (_dist_x2 * _cos) - (_dist_y2 * _sin);
+                y2 = pivot_Y + (_dist_x2 * _sin) + (_dist_y2 * _cos);
 
                 float _dist_x3 = x3 - pivot_X;
                 float _dist_y3 = y3 - pivot_Y;
-                x3 = pivot_X + (_dist_x3 * _xor) - (_dist_y3 * _yor);
-                y3 = pivot_Y + (_dist_x3 * _yor) + (_dist_y3 * _xor);
+                x3 = pivot_X + (_dist_x3 * _cos) - (_dist_y3 * _sin);
+                y3 = pivot_Y + (_dist_x3 * _sin) + (_dist_y3 * _cos);
 
                 float _dist_x4 = x4 - pivot_X;
                 float _dist_y4 = y4 - pivot_Y;
-                x4 = pivot_X + (_dist_x4 * _xor) - (_dist_y4 * _yor);
-                y4 = pivot_Y + (_dist_x4 * _yor) + (_dist_y4 * _xor);
+                x4 = pivot_X + (_dist_x4 * _cos) - (_dist_y4 * _sin);
+                y4 = pivot_Y + (_dist_x4 * _sin) + (_dist_y4 * _cos);
             }
 
             /// texture coordinates
