@@ -168,8 +168,8 @@ namespace DorteRio {
         }
 
         /// option to set effect on the fly before your draw call
-        public void SetEffect(Effect F_ect) {
-            fx = F_ect;
+        public void SetEffect(Effect effect) {
+            fx = effect;
         }
 
         /// option to set texture on the fly before your draw call
