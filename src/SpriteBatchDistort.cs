@@ -234,24 +234,15 @@ namespace DorteRio {
                     tmp_origin_y = tmp_h * origin_default.Y;
                 }
 
-                float a1_x = (float) x1off * scale.X;
-                float a1_y = (float) y1off * scale.Y;
-                float b1_x = (float) x2off * scale.X;
-                float b1_y = (float) y2off * scale.Y;
-                float c1_x = (float) x3off * scale.X;
-                float c1_y = (float) y3off * scale.Y;
-                float d1_x = (float) x4off * scale.X;
-                float d1_y = (float) y4off * scale.Y;
-
                 //set verts
-                x1 = pos.X + a1_x;
-                y1 = pos.Y + a1_y;
-                x2 = pos.X + tmp_w + b1_x;
-                y2 = pos.Y + b1_y;
-                x3 = pos.X + tmp_w + c1_x;
-                y3 = pos.Y + tmp_h + c1_y;
-                x4 = pos.X + d1_x;
-                y4 = pos.Y + tmp_h + d1_y;
+                x1 = pos.X + x1off * scale.X;
+                y1 = pos.Y + y1off * scale.Y;
+                x2 = pos.X + tmp_w + x2off * scale.X;
+                y2 = pos.Y + y2off * scale.Y;
+                x3 = pos.X + tmp_w + x3off * scale.X;
+                y3 = pos.Y + tmp_h + y3off * scale.Y;
+                x4 = pos.X + x4off * scale.X;
+                y4 = pos.Y + tmp_h + y4off * scale.Y;
 
 
             } else {
@@ -275,14 +266,14 @@ namespace DorteRio {
                 }
 
                 //set verts
-                x1 = pos.X + (float) x1off;
-                y1 = pos.Y + (float) y1off;
-                x2 = pos.X + tmp_w + (float) x2off;
-                y2 = pos.Y + (float) y2off;
-                x3 = pos.X + tmp_w + (float) x3off;
-                y3 = pos.Y + tmp_h + (float) y3off;
-                x4 = pos.X + (float) x4off;
-                y4 = pos.Y + tmp_h + (float) y4off;
+                x1 = pos.X + x1off;
+                y1 = pos.Y + y1off;
+                x2 = pos.X + tmp_w + x2off;
+                y2 = pos.Y + y2off;
+                x3 = pos.X + tmp_w + x3off;
+                y3 = pos.Y + tmp_h + y3off;
+                x4 = pos.X + x4off;
+                y4 = pos.Y + tmp_h + y4off;
             }
 
 
